@@ -245,14 +245,14 @@ public partial class InvoicePdfGenerator
             .FontSize(8);
     }
 
-    private void DataCell(TableDescriptor table, string text, bool small = true)
+    private void DataCell(TableDescriptor table, string text, bool center = true)
     {
         table.Cell()
             .Border(1)
             .BorderColor(Colors.Grey.Lighten1)
             .Padding(4)
             .Text(text)
-            .FontSize(small ? 8 : 8);
+            .FontSize(center ? 8 : 8);
     }
 
     private void DataCellRight(TableDescriptor table, string text)

@@ -190,3 +190,93 @@ public class SessionInvoiceStatus
     [JsonPropertyName("invoiceHash")]
     public string InvoiceHash { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// Context of an authentication request, e.g. type "Nip" with the NIP as value.
+/// </summary>
+public class ContextIdentifierV2
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = string.Empty;
+
+    [JsonPropertyName("value")]
+    public string Value { get; set; } = string.Empty;
+}
+
+public class TokenInfo
+{
+    [JsonPropertyName("token")]
+    public string Token { get; set; } = string.Empty;
+
+    [JsonPropertyName("validUntil")]
+    public string ValidUntil { get; set; } = string.Empty;
+}
+
+public class SessionToken
+{
+    [JsonPropertyName("token")]
+    public string Token { get; set; } = string.Empty;
+
+    [JsonPropertyName("context")]
+    public SessionContext Context { get; set; } = new SessionContext();
+}
+
+public class ContextIdentifier
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = string.Empty;
+
+    [JsonPropertyName("identifier")]
+    public string Identifier { get; set; } = string.Empty;
+}
+
+public class ContextName
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = string.Empty;
+
+    [JsonPropertyName("tradeName")]
+    public string? TradeName { get; set; }
+
+    [JsonPropertyName("fullName")]
+    public string FullName { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// Entry of "invoiceStatusList" in a session status response.
+/// </summary>
+public class InvoiceStatus
+{
+    [JsonPropertyName("invoiceNumber")]
+    public string InvoiceNumber { get; set; } = string.Empty;
+
+    [JsonPropertyName("ksefReferenceNumber")]
+    public string? KsefReferenceNumber { get; set; }
+
+    [JsonPropertyName("elementReferenceNumber")]
+    public string ElementReferenceNumber { get; set; } = string.Empty;
+
+    [JsonPropertyName("processingCode")]
+    public int ProcessingCode { get; set; }
+
+    [JsonPropertyName("processingDescription")]
+    public string ProcessingDescription { get; set; } = string.Empty;
+
+    [JsonPropertyName("acquisitionTimestamp")]
+    public string? AcquisitionTimestamp { get; set; }
+}
+
+/// <summary>
+/// Processing status of one invoice in a session (field "status").
+/// </summary>
+public class InvoiceProcessingStatus
+{
+    [JsonPropertyName("code")]
+    public int Code { get; set; }
+
+    [JsonPropertyName("description")]
+    public string Description { get; set; } = string.Empty;
+
+    [JsonPropertyName("details")]
+    public List<string> Details { get; set; } = new List<string>();
+}
