@@ -149,15 +149,17 @@ namespace QuestPDF.Fluent
             return item;
         }
 
+        private float[] ItemWidths(float width) => Widths(_items.Select(i => (i.Size, i.Constant)).ToList(), width);
+
         internal override float Measure(Context c, float width)
         {
-            var widths = Widths(_items.Select(i => (i.Size, i.Constant)).ToList(), width);
+            var widths = ItemWidths(width);
             return _items.Select((i, n) => i.Slot.Measure(c, widths[n])).DefaultIfEmpty(0).Max();
         }
 
         internal override void Draw(Context c, float x, float y, float width, float height)
         {
-            var widths = Widths(_items.Select(i => (i.Size, i.Constant)).ToList(), width);
+            var widths = ItemWidths(width);
             for (var n = 0; n < _items.Count; n++)
             {
                 _items[n].Slot.Draw(c, x, y, widths[n], height);
