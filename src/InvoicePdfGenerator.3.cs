@@ -160,9 +160,10 @@ public partial class InvoicePdfGenerator
 
     private string MapStatusInfoPodatnika(string code) => code switch
     {
-        "1" => "Podatnik VAT czynny",
-        "2" => "Podatnik VAT zwolniony",
-        "3" => "Osoba fizyczna nie prowadząca działalności",
+        "1" => "Stan likwidacji",
+        "2" => "Postępowanie restrukturyzacyjne",
+        "3" => "Stan upadłości",
+        "4" => "Przedsiębiorstwo w spadku",
         _ => code
     };
 

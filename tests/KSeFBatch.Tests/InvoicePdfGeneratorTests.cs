@@ -192,6 +192,17 @@ public class InvoicePdfGeneratorTests : IDisposable
     }
 
     [Fact]
+    public async Task Seller_status_code_shows_the_taxpayers_legal_status()
+    {
+        var xml = SampleChangedBy((ns, fa) =>
+            fa.Parent!.Element(ns + "Podmiot1")!.Add(new XElement(ns + "StatusInfoPodatnika", "3")));
+
+        await _generator.GeneratePreviewPdfAsync(xml, Output("status.pdf"));
+
+        Assert.Contains("Status: Stan upadłości", Read(Output("status.pdf"))[0].Text);
+    }
+
+    [Fact]
     public async Task Gross_prices_are_shown_as_gross()
     {
         var xml = SampleChangedBy((ns, fa) =>
