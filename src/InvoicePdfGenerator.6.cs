@@ -141,7 +141,8 @@ public partial class InvoicePdfGenerator
         if (string.IsNullOrEmpty(data.PaymentForm) && string.IsNullOrEmpty(data.PaymentDueDate) &&
             data.BankAccounts.Count == 0 && data.PaidAmount == null &&
             data.PartialPayments.Count == 0 && string.IsNullOrEmpty(data.PaymentDescription) &&
-            data.PaymentTerms.Count == 0 && data.Skonto == null)
+            data.PaymentTerms.Count == 0 && data.Skonto == null && data.FactorBankAccounts.Count == 0 &&
+            string.IsNullOrEmpty(data.PaymentLink) && string.IsNullOrEmpty(data.IPKSeF))
             return;
 
         // PŁATNOŚĆ
