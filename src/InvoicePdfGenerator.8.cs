@@ -298,7 +298,7 @@ public partial class InvoicePdfGenerator
     {
         return value == Math.Floor(value)
             ? ((int)value).ToString()
-            : value.ToString("N2", new CultureInfo("pl-PL"));
+            : value.ToString("#,##0.######", new CultureInfo("pl-PL"));
     }
 
     private string FormatDate(string isoDate)
