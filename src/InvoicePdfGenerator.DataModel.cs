@@ -1,9 +1,6 @@
-using KSeFBatch.Models;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using QRCoder;
-using QRColor = QuestPDF.Helpers.Color;
 
 namespace KSeFBatch.Services;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Xml.Linq;
-using KSeFBatch.Services;
-using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -286,7 +284,7 @@ public partial class InvoicePdfGenerator
     private decimal? Dec(XElement? parent, XNamespace ns, params string[] path)
     {
         var v = Val(parent, ns, path);
-        return decimal.TryParse(v, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
+        return decimal.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : null;
     }
 
     private string FormatDecimal(decimal value)

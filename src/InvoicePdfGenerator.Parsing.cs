@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using KSeFBatch.Services;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

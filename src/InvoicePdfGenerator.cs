@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
