@@ -17,11 +17,11 @@ public partial class InvoicePdfGenerator
         var root = doc.Root;
         if (root == null) return data;
 
-        // ── 1. Header (Naglowek) ──
+        // ── Header (Naglowek) ──
         var header = root.Element(ns + "Naglowek");
         data.SystemInfo = Val(header, ns, "SystemInfo") ?? "";
 
-        // ── 2. Invoice (Fa) ──
+        // ── Invoice (Fa) ──
         var fa = root.Element(ns + "Fa");
         data.InvoiceNumber = Val(fa, ns, "P_2") ?? "N/A";
         data.InvoiceType = Val(fa, ns, "RodzajFaktury") ?? "VAT";
@@ -102,7 +102,7 @@ public partial class InvoicePdfGenerator
             data.PreCorrectionExchangeRate = Dec(fa, ns, "KursWalutyZK");
         }
 
-        // ── 3. Sellers / Buyers ──
+        // ── Sellers / Buyers ──
         var podmiot1 = root.Element(ns + "Podmiot1");
         if (podmiot1 != null)
         {
@@ -193,7 +193,7 @@ public partial class InvoicePdfGenerator
             data.AuthorizedEntity = upow;
         }
 
-        // ── 4. Tax amounts ──
+        // ── Tax amounts ──
         data.NetAmount23 = Dec(fa, ns, "P_13_1") ?? 0m;
         data.VatAmount23 = Dec(fa, ns, "P_14_1") ?? 0m;
         data.VatAmount23W = Dec(fa, ns, "P_14_1W");
@@ -220,7 +220,7 @@ public partial class InvoicePdfGenerator
         data.GrossAmount = Dec(fa, ns, "P_15") ?? 0m;
         data.ExchangeRateZ = Dec(fa, ns, "KursWalutyZ");
 
-        // -- 5. Annotations --
+        // ── Annotations ──
         var adnotacje = fa?.Element(ns + "Adnotacje");
         if (adnotacje != null)
         {
@@ -257,7 +257,7 @@ public partial class InvoicePdfGenerator
             }
         }
 
-        // ── 5b. WZ numbers ──
+        // ── WZ numbers ──
         foreach (var wz in fa?.Elements(ns + "WZ") ?? Enumerable.Empty<XElement>())
         {
             data.WZDocuments.Add(wz.Value);
@@ -269,7 +269,7 @@ public partial class InvoicePdfGenerator
         // ZwrotAkcyzy flag
         data.ZwrotAkcyzy = Val(fa, ns, "ZwrotAkcyzy") == "1";
 
-        // ── 5c. Prepayments (ZaliczkaCzesciowa) ──
+        // ── Prepayments (ZaliczkaCzesciowa) ──
         foreach (var zalCz in fa?.Elements(ns + "ZaliczkaCzesciowa") ?? Enumerable.Empty<XElement>())
         {
             data.PrepaymentInstallments.Add(new PrepaymentInstallment
@@ -279,7 +279,7 @@ public partial class InvoicePdfGenerator
                 ExchangeRate = Dec(zalCz, ns, "KursWalutyZW")
             });
         }
-        // ── 5d. Advance invoice references (FakturaZaliczkowa) ──
+        // ── Advance invoice references (FakturaZaliczkowa) ──
         foreach (var fzEl in fa?.Elements(ns + "FakturaZaliczkowa") ?? Enumerable.Empty<XElement>())
         {
             data.AdvanceInvoiceRefs.Add(new AdvanceInvoiceRef
@@ -290,7 +290,7 @@ public partial class InvoicePdfGenerator
             });
         }
 
-        // ── 6. Line items ──
+        // ── Line items ──
         foreach (var wiersz in fa?.Elements(ns + "FaWiersz") ?? Enumerable.Empty<XElement>())
         {
             var item = new InvoiceLineItem
@@ -345,7 +345,7 @@ public partial class InvoicePdfGenerator
         // Check if invoice uses gross pricing
         data.IsGrossPriced = data.LineItems.Any(i => i.IsGrossPriced);
 
-        // ── 7. Payment ──
+        // ── Payment ──
         var platnosc = fa?.Element(ns + "Platnosc");
         if (platnosc != null)
         {
@@ -453,7 +453,7 @@ public partial class InvoicePdfGenerator
             data.IPKSeF = Val(platnosc, ns, "IPKSeF") ?? "";
         }
 
-        // ── 8. Settlement (Rozliczenie) ──
+        // ── Settlement (Rozliczenie) ──
         var rozliczenie = fa?.Element(ns + "Rozliczenie");
         if (rozliczenie != null)
         {
@@ -484,7 +484,7 @@ public partial class InvoicePdfGenerator
             data.AmountToPay = data.GrossAmount;
         }
 
-        // ── 9. Transaction conditions ──
+        // ── Transaction conditions ──
         var warunki = fa?.Element(ns + "WarunkiTransakcji");
         if (warunki != null)
         {
@@ -559,7 +559,7 @@ public partial class InvoicePdfGenerator
             data.IntermediaryEntity = posrednicz == "1";
         }
 
-        // ── 9b. Advance order (Zamowienie) ──
+        // ── Advance order (Zamowienie) ──
         var zamowienieEl = fa?.Element(ns + "Zamowienie");
         if (zamowienieEl != null)
         {
@@ -583,7 +583,7 @@ public partial class InvoicePdfGenerator
             data.AdvanceOrder = order;
         }
 
-        // ── 10. Footer ──
+        // ── Footer ──
         var stopka = root.Element(ns + "Stopka");
         if (stopka != null)
         {
@@ -606,7 +606,7 @@ public partial class InvoicePdfGenerator
             data.FooterText = footerTexts.Count > 0 ? string.Join("\n", footerTexts) : (Val(stopka, ns, "Informacja") ?? "");
         }
 
-        // ── 11. Extra info (DodatkowyOpis) ──
+        // ── Extra info (DodatkowyOpis) ──
         foreach (var dodOpis in fa?.Elements(ns + "DodatkowyOpis") ?? Enumerable.Empty<XElement>())
         {
             data.ExtraInfos.Add(new ExtraInfo
@@ -616,7 +616,7 @@ public partial class InvoicePdfGenerator
             });
         }
 
-        // ── 12. Attachments (Zalacznik) ──
+        // ── Attachments (Zalacznik) ──
         var zalacznik = root.Element(ns + "Zalacznik");
         if (zalacznik != null)
         {
