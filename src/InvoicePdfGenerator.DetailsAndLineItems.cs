@@ -38,11 +38,11 @@ public partial class InvoicePdfGenerator
                 }
             });
 
-            if (!string.IsNullOrEmpty(data.IssuePlaceDate))
+            if (!string.IsNullOrEmpty(data.IssuePlace))
             {
                 row.RelativeItem().Column(col =>
                 {
-                    col.Item().Text($"Miejsce wystawienia: {data.IssuePlaceDate}").FontSize(9);
+                    col.Item().Text($"Miejsce wystawienia: {data.IssuePlace}").FontSize(9);
                 });
             }
         });

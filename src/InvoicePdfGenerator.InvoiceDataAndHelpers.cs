@@ -20,7 +20,7 @@ public partial class InvoicePdfGenerator
         public string Currency { get; set; } = "PLN";
         public string IssueDate { get; set; } = "";
         public string DeliveryDate { get; set; } = "";
-        public string IssuePlaceDate { get; set; } = "";
+        public string IssuePlace { get; set; } = "";
         public string SystemInfo { get; set; } = "";
         public string ServicePeriodFrom { get; set; } = "";
         public string ServicePeriodTo { get; set; } = "";

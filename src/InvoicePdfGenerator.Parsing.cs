@@ -28,7 +28,7 @@ public partial class InvoicePdfGenerator
         data.Currency = Val(fa, ns, "KodWaluty") ?? "PLN";
         data.IssueDate = Val(fa, ns, "P_1") ?? "";
         data.DeliveryDate = Val(fa, ns, "P_6") ?? "";
-        data.IssuePlaceDate = Val(root, ns, "Fa", "P_1M") ?? "";
+        data.IssuePlace = Val(root, ns, "Fa", "P_1M") ?? "";
 
         // Service period
         var okresFa = fa?.Element(ns + "OkresFa");
@@ -400,10 +400,10 @@ public partial class InvoicePdfGenerator
             }
 
             // Payment form
-            var platKods = Val(platnosc, ns, "FormaPlatnosci") ?? "";
-            if (!string.IsNullOrEmpty(platKods))
+            var formaPlatnosci = Val(platnosc, ns, "FormaPlatnosci") ?? "";
+            if (!string.IsNullOrEmpty(formaPlatnosci))
             {
-                data.PaymentForm = MapPaymentForm(platKods);
+                data.PaymentForm = MapPaymentForm(formaPlatnosci);
             }
             else
             {
