@@ -21,20 +21,16 @@ public partial class InvoicePdfGenerator
         {
             row.RelativeItem().Column(col =>
             {
-                var issueDateFormatted = FormatDate(data.IssueDate);
-                col.Item().Text($"Data wystawienia, z zastrzeżeniem art. 106na ust. 1 ustawy: {issueDateFormatted}").FontSize(9);
+                col.Item().Text($"Data wystawienia, z zastrzeżeniem art. 106na ust. 1 ustawy: {FormatDate(data.IssueDate)}").FontSize(9);
                 
                 if (!string.IsNullOrEmpty(data.DeliveryDate))
                 {
-                    var deliveryDateFormatted = FormatDate(data.DeliveryDate);
-                    col.Item().Text($"Data dokonania lub zakończenia dostawy towarów lub wykonania usługi: {deliveryDateFormatted}").FontSize(9);
+                    col.Item().Text($"Data dokonania lub zakończenia dostawy towarów lub wykonania usługi: {FormatDate(data.DeliveryDate)}").FontSize(9);
                 }
                 
                 if (!string.IsNullOrEmpty(data.ServicePeriodFrom) && !string.IsNullOrEmpty(data.ServicePeriodTo))
                 {
-                    var fromFormatted = FormatDate(data.ServicePeriodFrom);
-                    var toFormatted = FormatDate(data.ServicePeriodTo);
-                    col.Item().Text($"Okres, którego dotyczy faktura: od {fromFormatted} do {toFormatted}").FontSize(9);
+                    col.Item().Text($"Okres, którego dotyczy faktura: od {FormatDate(data.ServicePeriodFrom)} do {FormatDate(data.ServicePeriodTo)}").FontSize(9);
                 }
             });
 

@@ -270,15 +270,15 @@ public partial class InvoicePdfGenerator
         table.Cell().Border(1).BorderColor(Colors.Grey.Lighten1).Padding(4).Text(value).FontSize(8);
     }
 
-    private string Val(XElement? parent, XNamespace ns, params string[] path)
+    private string? Val(XElement? parent, XNamespace ns, params string[] path)
     {
         XElement? e = parent;
         foreach (var p in path)
         {
             e = e?.Element(ns + p);
-            if (e == null) return null!;
+            if (e == null) return null;
         }
-        return e?.Value!;
+        return e?.Value;
     }
 
     private decimal? Dec(XElement? parent, XNamespace ns, params string[] path)
